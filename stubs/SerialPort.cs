@@ -63,7 +63,6 @@ namespace System.IO.Ports
 
         public void Open()
         {
-            if (descriptor != -1) throw new InvalidOperationException("The port is already open.");
             int opened = open(portName, O_RDWR | O_NOCTTY);
             if (opened == -1) throw new IOException("The port '" + portName + "' cannot be opened: errno " + Marshal.GetLastWin32Error());
             descriptor = opened;
@@ -117,15 +116,15 @@ namespace System.IO.Ports
 
         public int Read(byte[] buffer, int offset, int count)
         {
+            if (descriptor == -1) throw new InvalidOperationException("The port is closed.");
             lock (received)
             {
                 DateTime deadline = DateTime.UtcNow.AddMilliseconds(ReadTimeout);
                 while (received.Count == 0)
                 {
-                    if (descriptor == -1) throw new InvalidOperationException("The port is closed.");
-                    TimeSpan left = deadline - DateTime.UtcNow;
-                    if (ReadTimeout != -1 && left <= TimeSpan.Zero) throw new TimeoutException("The operation has timed out.");
-                    Monitor.Wait(received, ReadTimeout == -1 ? 50 : Math.Min(50, Math.Max(1, (int)left.TotalMilliseconds)));
+                    int left = (int)(deadline - DateTime.UtcNow).TotalMilliseconds;
+                    if (ReadTimeout != -1 && left <= 0) throw new TimeoutException("The operation has timed out.");
+                    Monitor.Wait(received, ReadTimeout == -1 ? -1 : left);
                 }
                 int taken = 0;
                 while (taken < count && received.Count > 0) buffer[offset + taken++] = received.Dequeue();
