@@ -31,10 +31,9 @@ sources = [device, stdin]
 while True:
     for source in select.select(sources, [], [])[0]:
         data = os.read(source, 4096)
+        if not data:
+            sources.remove(stdin)
+            continue
         if source == device:
             print(data.hex(), flush=True)
-            os.write(device, data)
-        elif data:
-            os.write(device, data)
-        else:
-            sources.remove(stdin)
+        os.write(device, data)
