@@ -293,7 +293,6 @@ namespace obrono
                 MessageBox.Show("Port open error!", "Error 102", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
                 Environment.Exit(0);
             }
-            serialPort.DataReceived += DataReceivedHandler;
 
             try
             {
@@ -322,6 +321,9 @@ namespace obrono
                 }
             }
             serialPort.ReadTimeout = 20000;
+            // The handler is attached only now, so it neither takes stale bytes for the probe's
+            // echo nor competes with the flush for them.
+            serialPort.DataReceived += DataReceivedHandler;
             // This counts the probe's echo in advance, so the space is checked by the startup test
             // but is not displayed.
             waitdatasnr = 1;

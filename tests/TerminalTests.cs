@@ -34,6 +34,8 @@ namespace obrono.Tests
             });
             device.OutputDataReceived += (sender, e) => { lock (received) received.Append(e.Data); };
             device.BeginOutputReadLine();
+            // Bytes the device sent before the program opened the port, which the flush drops.
+            Say("stale");
             Until(() => File.Exists(Path.Combine(repository, "MSSerial_PortName")));
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", repository);
             form = new Form1();
@@ -100,9 +102,9 @@ namespace obrono.Tests
         {
             Assert.Equal("3KOPRG Version 1.3     www.termtool.example     info@termtool.example     \u00a9 Brimble", form.Text);
             Assert.Equal(16, form.Icon.Width);
-            Thread.Sleep(200);
-            Application.DoEvents();
-            Assert.Equal("", box.Text);
+            Say("ok");
+            Until(() => box.Text.EndsWith("k"));
+            Assert.Equal("ok", box.Text);
         }
 
         [Fact]
