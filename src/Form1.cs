@@ -97,7 +97,7 @@ namespace obrono
                 textlength--;
                 delcnt--;
                 // The DEL byte is one byte, so one echo byte is skipped.
-                waitdatasnr++;
+                Interlocked.Increment(ref waitdatasnr);
                 try
                 {
                     serialPort.Write("\x7f");
@@ -120,7 +120,7 @@ namespace obrono
                 if (asz[0] == (byte)10) asz[0] = (byte)13;
                 // One echo byte is expected per encoded byte, so 'é' (2 UTF-8 bytes) skips 2
                 // received bytes.
-                waitdatasnr += asz.Length;
+                Interlocked.Add(ref waitdatasnr, asz.Length);
                 try
                 {
                     serialPort.Write(asz, 0, asz.Length);
@@ -152,6 +152,10 @@ namespace obrono
                 if (actColor == "blue") richTextBox1.SelectionColor = Color.Blue;
                 if (actColor == "magenta") richTextBox1.SelectionColor = Color.Magenta;
                 if (actColor == "cyan") richTextBox1.SelectionColor = Color.Blue;
+                // This makes the TextChanged raised by the append reset the baselines instead of
+                // sending the device's text back to the port. It is set on this thread, so a key
+                // typed meanwhile is not taken for the device's text.
+                recdataflag = true;
                 richTextBox1.AppendText(kiirando);
             }
         }
@@ -180,7 +184,7 @@ namespace obrono
                 // echoes is consumed here so that typed text is not shown twice.
                 if (waitdatasnr > 0)
                 {
-                    waitdatasnr--;
+                    Interlocked.Decrement(ref waitdatasnr);
                     continue;
                 }
                 switch (escMode)
@@ -242,9 +246,6 @@ namespace obrono
                 }
                 if (exact)
                 {
-                    // This makes the TextChanged raised by the append reset the baselines instead
-                    // of sending the device's text back to the port.
-                    recdataflag = true;
                     kiiro();
                 }
             }
