@@ -67,7 +67,7 @@ namespace obrono
             }
             // Plain navigation keys may move the caret. Any other key first puts the caret at the
             // end.
-            if (((kkk.IndexOf("Control") == -1 && kkk.IndexOf("Shift") == -1 && kkk.IndexOf("Home") == -1 && kkk.IndexOf("End") == -1 &&
+            if (((kkk.IndexOf("Control") == -1 && kkk.IndexOf("ShiftKey") == -1 && kkk.IndexOf("Home") == -1 && kkk.IndexOf("End") == -1 &&
             kkk.IndexOf("Left") == -1 && kkk.IndexOf("Right") == -1 && kkk.IndexOf("Up") == -1 && kkk.IndexOf("Down") == -1 &&
             kkk.IndexOf("Next") == -1) || (kkk.IndexOf("Control") != -1 && kkk.IndexOf("Alt") == -1)))
             {

@@ -143,6 +143,9 @@ namespace obrono.Tests
             Assert.Equal(0, box.SelectionStart);
             Refused(Keys.A);
             Assert.Equal(box.Text.Length, box.SelectionStart);
+            box.SelectionStart = 0;
+            Refused(Keys.Shift | Keys.A);
+            Assert.Equal(box.Text.Length, box.SelectionStart);
         }
 
         [Fact]
