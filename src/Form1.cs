@@ -80,7 +80,6 @@ namespace obrono
 
         private void richTextBox1_TextChanged(object sender, EventArgs e)
         {
-            Encoding enc = Encoding.UTF8;
             if (recdataflag)
             {
                 recdataflag = false;
@@ -115,9 +114,9 @@ namespace obrono
                 delcnt++;
                 // Only the last character is sent. ProcessCmdKey keeps the caret at the end for
                 // editing keys, so new text always lands there.
-                byte[] asz = enc.GetBytes((Convert.ToString(richTextBox1.Text[richTextBox1.Text.Length - 1])));
+                byte[] asz = Encoding.UTF8.GetBytes(Convert.ToString(richTextBox1.Text[richTextBox1.Text.Length - 1]));
                 // Enter inserts LF in the box, but the device is sent CR.
-                if (asz[0] == (byte)10) asz[0] = (byte)13;
+                if (asz[0] == 10) asz[0] = 13;
                 // One echo byte is expected per encoded byte, so 'é' (2 UTF-8 bytes) skips 2
                 // received bytes.
                 Interlocked.Add(ref waitdatasnr, asz.Length);
@@ -200,18 +199,18 @@ namespace obrono
                     // States 4 to 9 follow ESC [ sequences. ESC [ 0 m resets to black, ESC [ 2
                     // skips one more byte, and ESC [ 3 digit m sets a colour. For example, ESC [ 3
                     // 1 m selects red.
-                    case 4: { if ((R & 0xff) == 91) escMode = 5; else escMode = 0; break; }
+                    case 4: { if (R == 91) escMode = 5; else escMode = 0; break; }
                     case 5:
                         {
-                            if ((R & 0xff) == 48) escMode = 6;
-                            else if ((R & 0xff) == 50) escMode = 7;
-                            else if ((R & 0xff) == 51) escMode = 8;
+                            if (R == 48) escMode = 6;
+                            else if (R == 50) escMode = 7;
+                            else if (R == 51) escMode = 8;
                             else escMode = 0;
                             break;
                         }
                     case 6:
                         {
-                            if ((R & 0xff) == 109) actColor = "black";
+                            if (R == 109) actColor = "black";
                             escMode = 0;
                             break;
                         }
@@ -230,15 +229,15 @@ namespace obrono
                         }
                     case 9:
                         {
-                            if ((R & 0xff) == 109)
+                            if (R == 109)
                             {
-                                if (byteseq[0] == (byte)48) actColor = "black";
-                                if (byteseq[0] == (byte)49) actColor = "red";
-                                if (byteseq[0] == (byte)50) actColor = "green";
-                                if (byteseq[0] == (byte)51) actColor = "yellow";
-                                if (byteseq[0] == (byte)52) actColor = "blue";
-                                if (byteseq[0] == (byte)53) actColor = "magenta";
-                                if (byteseq[0] == (byte)54) actColor = "cyan";
+                                if (byteseq[0] == 48) actColor = "black";
+                                if (byteseq[0] == 49) actColor = "red";
+                                if (byteseq[0] == 50) actColor = "green";
+                                if (byteseq[0] == 51) actColor = "yellow";
+                                if (byteseq[0] == 52) actColor = "blue";
+                                if (byteseq[0] == 53) actColor = "magenta";
+                                if (byteseq[0] == 54) actColor = "cyan";
                             }
                             escMode = 0;
                             break;
