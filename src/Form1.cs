@@ -50,26 +50,26 @@ namespace obrono
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
-            string kkk = Convert.ToString(keyData);
+            string keyName = Convert.ToString(keyData);
             // Paste and Ctrl+Backspace can change several characters in one event, which the
             // one-character tracking cannot follow.
-            if (kkk.IndexOf("V, Control") != -1)
+            if (keyName.IndexOf("V, Control") != -1)
             {
                 return true;
             }
-            if (kkk.IndexOf("Back, Control") != -1)
+            if (keyName.IndexOf("Back, Control") != -1)
             {
                 return true;
             }
-            if ((delcnt == 0) && (kkk.IndexOf("Back") != -1))
+            if ((delcnt == 0) && (keyName.IndexOf("Back") != -1))
             {
                 return true;
             }
             // Plain navigation keys may move the caret. Any other key first puts the caret at the
             // end.
-            if (((kkk.IndexOf("Control") == -1 && kkk.IndexOf("ShiftKey") == -1 && kkk.IndexOf("Home") == -1 && kkk.IndexOf("End") == -1 &&
-            kkk.IndexOf("Left") == -1 && kkk.IndexOf("Right") == -1 && kkk.IndexOf("Up") == -1 && kkk.IndexOf("Down") == -1 &&
-            kkk.IndexOf("Next") == -1) || (kkk.IndexOf("Control") != -1 && kkk.IndexOf("Alt") == -1)))
+            if ((keyName.IndexOf("Control") == -1 && keyName.IndexOf("ShiftKey") == -1 && keyName.IndexOf("Home") == -1 && keyName.IndexOf("End") == -1 &&
+            keyName.IndexOf("Left") == -1 && keyName.IndexOf("Right") == -1 && keyName.IndexOf("Up") == -1 && keyName.IndexOf("Down") == -1 &&
+            keyName.IndexOf("Next") == -1) || (keyName.IndexOf("Control") != -1 && keyName.IndexOf("Alt") == -1))
             {
                 richTextBox1.SelectionStart = richTextBox1.Text.Length;
                 richTextBox1.SelectionLength = 0;
@@ -114,15 +114,15 @@ namespace obrono
                 delcnt++;
                 // Only the last character is sent. ProcessCmdKey keeps the caret at the end for
                 // editing keys, so new text always lands there.
-                byte[] asz = Encoding.UTF8.GetBytes(Convert.ToString(richTextBox1.Text[richTextBox1.Text.Length - 1]));
+                byte[] typedBytes = Encoding.UTF8.GetBytes(Convert.ToString(richTextBox1.Text[richTextBox1.Text.Length - 1]));
                 // Enter inserts LF in the box, but the device is sent CR.
-                if (asz[0] == 10) asz[0] = 13;
+                if (typedBytes[0] == 10) typedBytes[0] = 13;
                 // One echo byte is expected per encoded byte, so 'é' (2 UTF-8 bytes) skips 2
                 // received bytes.
-                Interlocked.Add(ref waitdatasnr, asz.Length);
+                Interlocked.Add(ref waitdatasnr, typedBytes.Length);
                 try
                 {
-                    serialPort.Write(asz, 0, asz.Length);
+                    serialPort.Write(typedBytes, 0, typedBytes.Length);
                 }
                 catch
                 {
@@ -260,7 +260,7 @@ namespace obrono
                 Environment.Exit(0);
             }
 
-            string ss = "";
+            string portName = "";
             try
             {
                 ManagementObjectSearcher mos = new ManagementObjectSearcher(@"root\WMI", "SELECT * FROM MSSerial_PortName");
@@ -269,7 +269,7 @@ namespace obrono
                     // If several matching ports exist, the last one enumerated is used.
                     if ((o["InstanceName"].ToString().Contains("VID_04D8&PID_00DF")) || (o["InstanceName"].ToString().Contains("VID_067B&PID_2303")))
                     {
-                        ss = o["PortName"].ToString();
+                        portName = o["PortName"].ToString();
                     }
                 }
             }
@@ -278,7 +278,7 @@ namespace obrono
                 MessageBox.Show("3KOPRG or 3KOPRG2 cable not found!", "Error 205", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
                 Environment.Exit(0);
             }
-            if (ss == "")
+            if (portName == "")
             {
                 MessageBox.Show("3KOPRG or 3KOPRG2 cable not found!", "Error 200", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
                 Environment.Exit(0);
@@ -286,7 +286,7 @@ namespace obrono
 
             try
             {
-                serialPort = new SerialPort(ss, 19200);
+                serialPort = new SerialPort(portName, 19200);
             }
             catch
             {
